@@ -13,7 +13,7 @@ namespace SCRAMSha1Test
         string _server_name = "127.0.0.1";
         string _certificate_subject_name = "ScramTest";
         string _user_name                = "scram_test_user_name";
-        string _password                 = "scram_test_password";
+        string _password                 = "<scram-test-password>";
         string _scram_message = string.Empty;
         SCRAMState.STATE _current_state;
 
