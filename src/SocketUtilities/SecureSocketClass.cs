@@ -74,9 +74,9 @@ namespace SocketUtilities
                 {
                     if (_is_secure_connection)
                         SetSSLStream(certificate_subject_name, validate_self_signed_untrusted_cert);
-                }
 
-                OnConnect();
+                    OnConnect();
+                }
             }
             catch (Exception)
             {
