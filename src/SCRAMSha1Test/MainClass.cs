@@ -103,7 +103,7 @@ namespace SCRAMSha1Test
 			Console.WriteLine ("Client nonce: fyko+d2lbbFgONRv9qkxdawL \n");
 			Console.WriteLine ("Server nonce: 3rfcNHYJY1ZVvWVs7j \n");
 			Console.WriteLine ("Iteration count: 4096 \n");
-			Console.WriteLine ("Password salt:  QSXCR+Q6sek8bf92n \n");	
+			Console.WriteLine ("Password salt:  QSXCR+Q6sek8bf92 \n");	
 			Console.WriteLine ("xxxxxxxxxxxxxxxxxxxxxxx Test Vectors xxxxxxxxxxxxxxxxxxxxxxxxxxxxxxxx \n");
 			Console.ResetColor ();
 			
