@@ -146,10 +146,10 @@ namespace SASL.ScramSha1
                 return "e=invalid-encoding";
             if (GetAttribute(_parts[0], 'c') != Convert.ToBase64String(Encoding.UTF8.GetBytes(_gs2_header)))
                 return "e=channel-bindings-dont-match";
-            if ("r=" + GetAttribute(_parts[1], 'r') != _server_first_message.Split(',')[0])
+            string[] _server_parts = _server_first_message.Split(',');
+            if ("r=" + GetAttribute(_parts[1], 'r') != _server_parts[0])
                 return "e=other-error";
 
-            string[] _server_parts = _server_first_message.Split(',');
             byte[] _client_key, _stored_key;
             string _auth_message = ComputeKeys(Convert.FromBase64String(GetAttribute(_server_parts[1], 's')), ITERATION_COUNT,
                                                client_final_message.Substring(0, _proof_start), out _client_key, out _stored_key);
