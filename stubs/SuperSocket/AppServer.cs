@@ -21,7 +21,7 @@ namespace SuperSocket.SocketBase
         where TRequestInfo : class, IRequestInfo
     {
         private readonly IReceiveFilterFactory<TRequestInfo> _filter_factory;
-        private readonly Dictionary<TAppSession, TcpClient> _sessions = new Dictionary<TAppSession, TcpClient>();
+        private readonly List<TcpClient> _clients = new List<TcpClient>();
         private Dictionary<string, CommandBase<TAppSession, TRequestInfo>> _commands;
         private IServerConfig _config;
         private X509Certificate2 _certificate;
@@ -73,9 +73,9 @@ namespace SuperSocket.SocketBase
                 return;
             State = ServerState.NotStarted;
             _listener.Stop();
-            lock (_sessions)
+            lock (_clients)
             {
-                foreach (TcpClient _client in _sessions.Values)
+                foreach (TcpClient _client in _clients)
                     _client.Close();
             }
         }
@@ -111,15 +111,15 @@ namespace SuperSocket.SocketBase
                     _stream = _ssl_stream;
                 }
 
-                lock (_sessions)
+                lock (_clients)
                 {
-                    if (State != ServerState.Running || _sessions.Count >= _config.MaxConnectionNumber)
+                    if (State != ServerState.Running || _clients.Count >= _config.MaxConnectionNumber)
                     {
                         client.Close();
                         return;
                     }
                     _session.Initialize(Guid.NewGuid().ToString(), (IPEndPoint)client.Client.RemoteEndPoint, _stream);
-                    _sessions.Add(_session, client);
+                    _clients.Add(client);
                 }
             }
             catch (Exception)
@@ -146,8 +146,8 @@ namespace SuperSocket.SocketBase
                 _reason = CloseReason.SocketError;
             }
 
-            lock (_sessions)
-                _sessions.Remove(_session);
+            lock (_clients)
+                _clients.Remove(client);
             client.Close();
             if (State != ServerState.Running)
                 _reason = CloseReason.ServerShutdown;
