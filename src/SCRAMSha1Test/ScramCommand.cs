@@ -17,14 +17,21 @@ namespace SCRAMSha1Test
 
 		public override void ExecuteCommand (SCRAMSha1TestSession session, StringRequestInfo requestInfo)
 		{
+			// The message, password and session object are kept per call, because sessions run on threads of their own.
+			ScramObject _scram_obect = null;
+			string _scram_message = string.Empty;
+			string _password = string.Empty;
+
 			if (_filter_markers == null)
 				_filter_markers = new FilterMarkers ();
 
 			// The framing markers are stripped before the body is parsed as a SCRAM message.
 			_scram_message = _filter_markers.Decap (requestInfo.Body);
 
-			// State is kept per session ID, because one command instance serves every connection.
-			_scram_obect = GetSessionObject (session.SessionID);
+			// State is kept per session ID, because one command instance serves every connection;
+			// the map is locked, since the sessions may send their first messages at the same time.
+			lock (_session_objects_lock)
+				_scram_obect = GetSessionObject (session.SessionID);
 
 
 			if (_scram_obect.GetScramState () == SCRAMState.STATE.AWAITING_CLIENT_FIRST_MESSAGE) {
@@ -110,11 +117,9 @@ namespace SCRAMSha1Test
 			return "<scram-test-password>";
 		}
 
-		private ScramObject _scram_obect = null;
-		private string _scram_message = string.Empty;
-		private string _password = string.Empty;
 		private FilterMarkers _filter_markers = null;
 		private Dictionary<string, ScramObject> _session_objects = null;
+		private readonly object _session_objects_lock = new object ();
 	}
 
 }

@@ -1,8 +1,10 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Text.RegularExpressions;
 using System.Threading;
 using SuperSocket.SocketBase;
 using SuperSocket.SocketBase.Config;
@@ -21,11 +23,11 @@ namespace SCRAMSha1Test.Tests
             return _port;
         }
 
-        [Fact]
-        public void ClientAndServerAuthenticateEachOtherOverTls()
+        // Starts the server as MainClass sets it up, on a free port, and the given number of clients at once;
+        // returns the console output once every client has its result or 30 seconds have passed.
+        static string RunServerAndClients(int client_count)
         {
             int _port = FreePort();
-            // set up as MainClass sets it up, on a free port
             SCRAMSha1TestServer _server = new SCRAMSha1TestServer();
             _server.Setup(new ServerConfig
             {
@@ -46,9 +48,12 @@ namespace SCRAMSha1Test.Tests
                 _server.Start();
                 Assert.Equal(ServerState.Running, _server.State);
 
-                new SCRAMSha1TestClient().StartClient(_port);
+                Thread[] _clients = Enumerable.Range(0, client_count)
+                    .Select(i => new Thread(() => new SCRAMSha1TestClient().StartClient(_port))).ToArray();
+                foreach (Thread _client in _clients)
+                    _client.Start();
                 Stopwatch _watch = Stopwatch.StartNew();
-                while (!_writer.ToString().Contains("Is server authenticated?:") && _watch.Elapsed < TimeSpan.FromSeconds(30))
+                while (Regex.Matches(_writer.ToString(), "Is server authenticated\\?:").Count < client_count && _watch.Elapsed < TimeSpan.FromSeconds(30))
                     Thread.Sleep(100);
             }
             finally
@@ -56,10 +61,23 @@ namespace SCRAMSha1Test.Tests
                 _server.Stop();
                 Console.SetOut(_out);
             }
+            return _writer.ToString();
+        }
 
-            string _output = _writer.ToString();
+        [Fact]
+        public void ClientAndServerAuthenticateEachOtherOverTls()
+        {
+            string _output = RunServerAndClients(1);
             Assert.Contains("Is client authenticated? True", _output);
             Assert.Contains("Is server authenticated?:  True", _output);
+        }
+
+        [Fact]
+        public void ClientsThatStartTogetherAreEachAuthenticated()
+        {
+            string _output = RunServerAndClients(8);
+            Assert.Equal(8, Regex.Matches(_output, "Is client authenticated\\? True").Count);
+            Assert.Equal(8, Regex.Matches(_output, "Is server authenticated\\?:  True").Count);
         }
     }
 }
