@@ -146,12 +146,15 @@ namespace SocketUtilities
 
                 //On data event handling
                 if (_receive_as_bytes && (read_buffer != null))
-                    OnDataEvent(this, new DataEventArgs(read_buffer)); //event to notify data to socket
+                {
+                    Array.Resize(ref read_buffer, num_bytes_read); //pass on only the bytes that were read, not the whole buffer
+                    OnDataEvent?.Invoke(this, new DataEventArgs(read_buffer)); //event to notify data to socket
+                }
                 else if (!_receive_as_bytes && (read_buffer != null))
                 {
                     return_string = Encoding.UTF8.GetString(read_buffer);
                     if (!string.IsNullOrEmpty(return_string))
-                        OnDataEvent(this, new DataEventArgs(return_string)); //event to notify data to socket
+                        OnDataEvent?.Invoke(this, new DataEventArgs(return_string)); //event to notify data to socket
                 }
             };
 
@@ -166,7 +169,7 @@ namespace SocketUtilities
         {
             base.OnConnectionDropped();
             StopReadThread();
-            OnConnectionLossEvent(this, new ConnectionLossArgs(true));
+            OnConnectionLossEvent?.Invoke(this, new ConnectionLossArgs(true));
         }
 
         protected override void OnClose()
