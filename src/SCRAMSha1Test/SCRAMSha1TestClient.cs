@@ -85,8 +85,9 @@ namespace SCRAMSha1Test
             }
 
             Console.WriteLine("Sending client first message to Server \n");
-            SendData(_scram_message);
+            //The state is set before sending, as the reply may reach the read thread before SendData returns
             _current_state = SCRAMState.STATE.AWAITING_SERVER_FIRST_MESSAGE;
+            SendData(_scram_message);
         }
 
         void SendData(string socket_data)
