@@ -108,28 +108,28 @@ namespace SCRAMSha1Test
 			Console.ResetColor ();
 			
 			
-			string client_first_message = string.Empty;
+			string scram_message = string.Empty;
 			
 			// to test for client proof
 			SASL.ScramSha1.ScramSha1.UseTestVectors (true);
 			
-			SASL.ScramSha1.ScramSha1 _client_auth_obect = new SASL.ScramSha1.ScramSha1 (SASL.ScramSha1.USER_MODE.CLIENT, userName, password);
-			client_first_message = _client_auth_obect.GetClientFirstMessage ();
-			Console.WriteLine("Client First Message: {0} \n", client_first_message);
+			SASL.ScramSha1.ScramSha1 _client_auth_object = new SASL.ScramSha1.ScramSha1 (SASL.ScramSha1.USER_MODE.CLIENT, userName, password);
+			scram_message = _client_auth_object.GetClientFirstMessage ();
+			Console.WriteLine("Client First Message: {0} \n", scram_message);
 			
-			SASL.ScramSha1.ScramSha1 _server_auth_object = new SASL.ScramSha1.ScramSha1 (SASL.ScramSha1.USER_MODE.SERVER, client_first_message);
+			SASL.ScramSha1.ScramSha1 _server_auth_object = new SASL.ScramSha1.ScramSha1 (SASL.ScramSha1.USER_MODE.SERVER, scram_message);
 			// The server must be given the same password as the client, otherwise the client proof
 			// fails.
-			client_first_message = _server_auth_object.GetServerFirstMessage (password);
+			scram_message = _server_auth_object.GetServerFirstMessage (password);
 			
-			Console.WriteLine("Server First Message: {0} \n", client_first_message);
+			Console.WriteLine("Server First Message: {0} \n", scram_message);
 			// The same variable carries each message to the next step, so these calls must stay in
 			// protocol order.
-			client_first_message = _client_auth_obect.GetClientFinalMessage (client_first_message);
-			Console.WriteLine("Client Final Message: {0} \n", client_first_message);
+			scram_message = _client_auth_object.GetClientFinalMessage (scram_message);
+			Console.WriteLine("Client Final Message: {0} \n", scram_message);
 			bool _auth_status = false;
-			client_first_message = _server_auth_object.GetServerFinalMessage (client_first_message, out _auth_status);
-			Console.WriteLine("Server Final Message: {0} \n", client_first_message);
+			scram_message = _server_auth_object.GetServerFinalMessage (scram_message, out _auth_status);
+			Console.WriteLine("Server Final Message: {0} \n", scram_message);
 			
 			if (_auth_status)
 				Console.ForegroundColor = ConsoleColor.Green;
@@ -137,19 +137,19 @@ namespace SCRAMSha1Test
 				Console.ForegroundColor = ConsoleColor.Red;
 			
 			
-			Console.WriteLine("Is Client Authenticated?: {0} \n", _auth_status.ToString ());
+			Console.WriteLine("Is Client Authenticated?: {0} \n", _auth_status);
 			Console.ResetColor ();
 			
 			// The client checks the server signature only after the server final message exists,
 			// so server proof follows client proof.
-			bool _server_auth_status = _client_auth_obect.VerifyServerSignature (client_first_message);
+			bool _server_auth_status = _client_auth_object.VerifyServerSignature (scram_message);
 			
 			if (_server_auth_status)
 				Console.ForegroundColor = ConsoleColor.Green;
 			else
 				Console.ForegroundColor = ConsoleColor.Red;
 			
-			Console.WriteLine("Is Server Authenticated?: {0} \n", _server_auth_status.ToString ());	
+			Console.WriteLine("Is Server Authenticated?: {0} \n", _server_auth_status);	
 			Console.ResetColor (); 
 		}
 

@@ -18,7 +18,7 @@ namespace SCRAMSha1Test
 		public override void ExecuteCommand (SCRAMSha1TestSession session, StringRequestInfo requestInfo)
 		{
 			// The message, password and session object are kept per call, because sessions run on threads of their own.
-			ScramObject _scram_obect = null;
+			ScramObject _scram_object = null;
 			string _scram_message = string.Empty;
 			string _password = string.Empty;
 
@@ -31,23 +31,23 @@ namespace SCRAMSha1Test
 			// State is kept per session ID, because one command instance serves every connection;
 			// the map is locked, since the sessions may send their first messages at the same time.
 			lock (_session_objects_lock)
-				_scram_obect = GetSessionObject (session.SessionID);
+				_scram_object = GetSessionObject (session.SessionID);
 
 
-			if (_scram_obect.GetScramState () == SCRAMState.STATE.AWAITING_CLIENT_FIRST_MESSAGE) {
+			if (_scram_object.GetScramState () == SCRAMState.STATE.AWAITING_CLIENT_FIRST_MESSAGE) {
 
 				// SASL SCRAM-SHA-1 - Server takes the client first messsage 
-				_scram_obect.SetAuthObject (new SASL.ScramSha1.ScramSha1 (SASL.ScramSha1.USER_MODE.SERVER, _scram_message));
+				_scram_object.SetAuthObject (new SASL.ScramSha1.ScramSha1 (SASL.ScramSha1.USER_MODE.SERVER, _scram_message));
 
 				// Get the passwod for the user
-				_password = GetPassword(_scram_obect.GetAuthObject ().GetUserName ());
+				_password = GetPassword(_scram_object.GetAuthObject ().GetUserName ());
 
 				// The password is masked so it never appears on the console.
-				Console.WriteLine ("User Name: {0}   Password: {1} \n", _scram_obect.GetAuthObject ().GetUserName (), "********");
+				Console.WriteLine ("User Name: {0}   Password: {1} \n", _scram_object.GetAuthObject ().GetUserName (), "********");
 
 
 				// SASL SCRAM -SHA-1 - let the server generate the server first message
-				_scram_message = _scram_obect.GetAuthObject ().GetServerFirstMessage (_password);					
+				_scram_message = _scram_object.GetAuthObject ().GetServerFirstMessage (_password);					
 	
 				// An empty server first message leaves the state unchanged, so the next message
 				// from this client is again treated as a first message.
@@ -60,14 +60,14 @@ namespace SCRAMSha1Test
 					Console.WriteLine ("Waiting for client final message... \n");
 					// The state advances only after the reply is sent, so a client final message
 					// is accepted only after a first exchange.
-					_scram_obect.SetScramState (SCRAMState.STATE.AWAITING_CLIENT_LAST_MESSAGE);
+					_scram_object.SetScramState (SCRAMState.STATE.AWAITING_CLIENT_LAST_MESSAGE);
 				}
-			} else if (_scram_obect.GetScramState () == SCRAMState.STATE.AWAITING_CLIENT_LAST_MESSAGE) {				
+			} else if (_scram_object.GetScramState () == SCRAMState.STATE.AWAITING_CLIENT_LAST_MESSAGE) {				
 				Console.WriteLine ("Got client final message \n");
 				bool _client_is_authenticated = false;
 
 				// SASL SCRAM-SHA-1 - let the server generate the final message
-				_scram_message = _scram_obect.GetAuthObject ().GetServerFinalMessage (_scram_message,out _client_is_authenticated);
+				_scram_message = _scram_object.GetAuthObject ().GetServerFinalMessage (_scram_message,out _client_is_authenticated);
 				if (_client_is_authenticated)
 					Console.ForegroundColor = ConsoleColor.Green;
 				else
@@ -85,7 +85,7 @@ namespace SCRAMSha1Test
 					session.Send (_filter_markers.Encap (_scram_message));
 					// After the final message the session accepts no further SCRAM messages, since
 					// INVALID matches neither branch.
-					_scram_obect.SetScramState (SCRAMState.STATE.INVALID);
+					_scram_object.SetScramState (SCRAMState.STATE.INVALID);
 				}
 			}
 		}
