@@ -285,8 +285,6 @@ namespace SocketUtilities
                 X509Chain chain,
                 SslPolicyErrors sslPolicyErrors)
         {
-            X509ChainStatus _x509_chain_status;
-
             //First test. Simply accept validate server certificate if there are no sslpolicy errors
             if (sslPolicyErrors == SslPolicyErrors.None)
             {
@@ -294,7 +292,7 @@ namespace SocketUtilities
             }
 
             //Next, compare our desired server name to that of the certificate CN.
-            if (!_certificate_subject_name.Equals(GetCNString(certificate.Subject.ToString())))
+            if (!_certificate_subject_name.Equals(GetCNString(certificate.Subject)))
                 return false;
 
             //Check for certificate chain errors
@@ -333,16 +331,16 @@ namespace SocketUtilities
 
         string GetCNString(string _certificate_subject)
         {
-            string _tcp_client_socket;
+            string _common_name;
             if (string.IsNullOrEmpty(_certificate_subject))
                 return string.Empty;
 
-            _tcp_client_socket = _certificate_subject.Split(',')[0]; //split by the ',' between OU and CN
-            _tcp_client_socket = _tcp_client_socket.Split('=')[1];  //split by the '=' between CN and <CN string>
-            if (string.IsNullOrEmpty(_tcp_client_socket))
+            _common_name = _certificate_subject.Split(',')[0]; //split by the ',' between OU and CN
+            _common_name = _common_name.Split('=')[1];  //split by the '=' between CN and <CN string>
+            if (string.IsNullOrEmpty(_common_name))
                 return string.Empty;
 
-            return _tcp_client_socket;
+            return _common_name;
         }
 
         #endregion Test for cert names
