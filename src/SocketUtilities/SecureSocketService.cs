@@ -53,7 +53,7 @@ namespace SocketUtilities
                 _connection_lost = connection_lost;
             }
 
-            public bool IsConnected()
+            public bool IsConnectionLost()
             {
                 return _connection_lost;
             }
