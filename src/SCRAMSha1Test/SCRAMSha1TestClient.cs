@@ -37,7 +37,6 @@ namespace SCRAMSha1Test
 
         void OnDataEvent(object source, SecureSocketService.DataEventArgs e)
         {
-            _scram_message = string.Empty;
             bool server_authenticated;
             _scram_message = _filter_markers.Decap(e.GetData()); //Decap message
             Console.WriteLine("Got server first message \n");
